@@ -109,8 +109,10 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
                         try
                         {
                             // The loop ends once the stored connection reports Connected or
-                            // Connecting, that is, after an attempt has succeeded.
-                            if (ConnectionState == ConnectionState.Connected ||
+                            // Connecting, that is, after an attempt has succeeded, or once a stop
+                            // was requested.
+                            if (_internalState == InternalState.Stoped ||
+                                ConnectionState == ConnectionState.Connected ||
                                 ConnectionState == ConnectionState.Connecting)
                                 break;
                             await ConnectAndSubscribeHubEvent(url, hubName, eventName, action, true);
