@@ -52,8 +52,9 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
         }
 
         /// <summary>
-        /// The reconnecting flag only changes the state recorded while starting; the connect steps
-        /// are the same for first connects and retries.
+        /// The reconnecting flag changes the state recorded while starting, and ends a retry that
+        /// finds a requested stop or a link already up; otherwise the connect steps are the same
+        /// for first connects and retries.
         /// </summary>
         private async Task ConnectAndSubscribeHubEvent<T>(string url, string hubName, string eventName,
             Action<T> action,
@@ -62,6 +63,13 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
             await _lock.WaitAsync();
             try
             {
+                // The retry loop checks these before it waits for the lock, so they are checked
+                // again here: a stop or another connect may have run in between.
+                if (reconnecting && (_internalState == InternalState.Stoped || ConnectionState == ConnectionState.Connected))
+                {
+                    return;
+                }
+
                 // Stopping the old link first keeps one live connection per handler; during a
                 // reconnect this clears the connection that just closed.
                 if (_activeConnection != null)

@@ -42,7 +42,7 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
             if (connections == null)
             {
                 // A null list throws synchronously, before any task is created.
-                throw new ArgumentNullException($"Can't use {_configuration} because of missing connections list in it", nameof(_configuration));
+                throw new ArgumentNullException(nameof(_configuration), $"Can't use {_configuration} because of missing connections list in it");
             }
 
             if (connections.Length == 0)
@@ -91,6 +91,7 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
 
         public void Dispose()
         {
+            UnityEngineApplicationWrapper.RemoveQuittingHandler(OnQuiting);
             if (_connectionHandlers == null || _connectionHandlers.Length == 0)
             {
                 return;

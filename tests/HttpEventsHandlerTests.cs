@@ -139,6 +139,12 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
             await WaitUntil(() => _connectionHandlers[0].ConnectionState == ConnectionState.Connected);
             _factory.Last("a").Raise("aEvent", "after reconnect");
             Assert.Equal(new[] { "after reconnect" }, _handled);
+
+            // A second connect replaces the live link, and the replaced link is not reconnected.
+            var created = _factory.Created("a").Length;
+            await _connectionHandlers[0].ConnectAndSubscribeHubEvent<byte[]>("a", "aHub", "aEvent", (byte[] eventData) => { });
+            await Task.Delay(1200);
+            Assert.Equal(created + 1, _factory.Created("a").Length);
         }
 
         [Fact]

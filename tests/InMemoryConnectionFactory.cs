@@ -31,14 +31,17 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling.Tests
 
         public event Func<Exception, Task> Closed;
 
-        public Task StartAsync()
+        /// <summary>
+        /// Like a hub connection, a link comes up a moment after the start.
+        /// </summary>
+        public async Task StartAsync()
         {
+            await Task.Delay(10);
             if (_factory.DownUrl == Url)
             {
-                return Task.FromException(new InvalidOperationException($"{Url} is down"));
+                throw new InvalidOperationException($"{Url} is down");
             }
             State = ConnectionState.Connected;
-            return Task.CompletedTask;
         }
 
         /// <summary>
