@@ -62,9 +62,9 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
                 // that did succeed stay open.
                 await Task.WhenAll(connections.Select(async (details, index) =>
                 {
-                    var connection = _connectionHandlerFactory(details);
-                    _connectionHandlers[index] = connection;
-                    await connection.ConnectAndSubscribeHubEvent<byte[]>(details.Url, details.HubName, details.EventName,
+                    var connectionHandler = _connectionHandlerFactory(details);
+                    _connectionHandlers[index] = connectionHandler;
+                    await connectionHandler.ConnectAndSubscribeHubEvent<byte[]>(details.Url, details.HubName, details.EventName,
                         _httpEventExecutor.HandleEvent);
                 }));
             });
@@ -96,10 +96,10 @@ namespace Sellerix.Protocol.Http.Client.EventsHandling
             {
                 return;
             }
-            Array.ForEach(_connectionHandlers, connectionHandlers =>
+            Array.ForEach(_connectionHandlers, connectionHandler =>
             {
-                connectionHandlers.StopConnectionAsync();
-                connectionHandlers.Dispose();
+                connectionHandler.StopConnectionAsync();
+                connectionHandler.Dispose();
             });
             // Clearing the array makes later stop and dispose calls no-ops.
             _connectionHandlers = null;
